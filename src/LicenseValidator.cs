@@ -25,7 +25,7 @@ public sealed class LicenseValidator(LicenseCryptography cryptography, TimeProvi
             return Deny(LicenseFailure.WrongInstallation, "Лицензът е издаден за друга инсталация.", lease);
         }
 
-        if (lease.Status is LicenseStatus.Blocked or LicenseStatus.Suspended)
+        if (lease.Status is LicenseStatus.Revoked or LicenseStatus.Suspended)
         {
             return Deny(LicenseFailure.Blocked, lease.BlockReason ?? "Лицензът е блокиран.", lease);
         }
