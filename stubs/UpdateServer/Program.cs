@@ -16,9 +16,10 @@ app.MapPost("/updates/check", (UpdateCheckRequest request) =>
         .Select(path => (Path: path, Parts: Path.GetFileNameWithoutExtension(path).Split('-', 3)))
         .Where(package => package.Parts.Length == 3
             && package.Parts[0] == request.Edition.ToString()
-            && package.Parts[1] == request.Channel.ToString()
-            && Version.TryParse(package.Parts[2], out _))
-        .OrderByDescending(package => Version.Parse(package.Parts[2]))
+            && package.Parts[1] == request.Channel.ToString())
+        .Select(package => (package.Path, package.Parts, Version: Version.TryParse(package.Parts[2], out var version) ? version : null))
+        .Where(package => package.Version is not null)
+        .OrderByDescending(package => package.Version)
         .FirstOrDefault();
     if (newest.Path is null) return Results.NoContent();
 
