@@ -1,7 +1,6 @@
 using System.Security.Cryptography;
 using System.Net;
 using System.Net.Http.Json;
-using System.Text.Json.Serialization;
 
 namespace AccountingSuite.Licensing;
 

@@ -1,6 +1,3 @@
-using System.Net.Http.Json;
-using System.Security.Cryptography;
-
 namespace AccountingSuite.Licensing;
 
 public sealed record UpdateCheckRequest(string InstallationId, string CurrentVersion, LicenseEdition Edition, ReleaseChannel Channel);
