@@ -29,7 +29,7 @@ public sealed class UpdateClient(HttpClient httpClient)
         {
             throw new CryptographicException("Update manifest signature is invalid.");
         }
-        // A validly signed manifest for another edition or channel is rejected, so a lease-swapped
+        // A validly signed manifest for another edition or channel is rejected, so a swapped
         // response cannot cross products.
         if (manifest.Edition != request.Edition || manifest.Channel != request.Channel)
         {
